@@ -1,0 +1,12 @@
+namespace CleanTool
+{
+    internal enum LogLevel
+    {
+        Title,
+        Step,
+        OK,
+        Warn,
+        Bad,
+        Info
+    }
+}
