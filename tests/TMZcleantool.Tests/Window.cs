@@ -68,6 +68,20 @@ namespace CleanTool.Tests
             Assert.Empty(left);
         }
 
+        // Puts a recording stand-in for a Windows tool first on PATH, in place of the one in stubs/:
+        // it writes the arguments of each call, one a line, to the file whose path this returns.
+        public static string Record(string tool)
+        {
+            string dir = Path.Combine(Sandbox, "recorded"), script = Path.Combine(dir, tool);
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(script, "#!/bin/sh\nprintf '%s\\n' \"$@\" >> \"$0.calls\"\n");
+            Process.Start("chmod", "+x \"" + script + "\"").WaitForExit();
+            string path = Environment.GetEnvironmentVariable("PATH");
+            if (!path.StartsWith(dir + ":")) Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
+            File.Delete(script + ".calls");
+            return script + ".calls";
+        }
+
         static void Answer(Form dialog, string answer)
         {
             Control chosen = FindControls(dialog).First(c => c.Text.Replace("&", "") == answer);
