@@ -41,7 +41,7 @@ namespace CleanTool.Tests
             using (var window = new Window())
             {
                 window.Click("打开备份");
-                for (int i = 0; i < 100 && !File.Exists(calls); i++) System.Threading.Thread.Sleep(50);
+                Window.WaitFor(() => File.Exists(calls));
                 Assert.Equal(new[] { window.BackupRoot }, File.ReadAllLines(calls));
             }
         }

@@ -56,7 +56,7 @@ namespace CleanTool.Tests
             {
                 FindControls(Form).OfType<Button>().Single(b => b.Text == button).PerformClick();
                 var watch = Stopwatch.StartNew();
-                while ((bool)Field("isBusy"))
+                while ((bool)Field("isBusy") && !Form.IsDisposed)
                 {
                     Assert.True(watch.Elapsed < TimeSpan.FromSeconds(60), button + " did not end");
                     Application.DoEvents();
@@ -66,6 +66,12 @@ namespace CleanTool.Tests
             }
             finally { timer.Dispose(); }
             Assert.Empty(left);
+        }
+
+        // Lets the program run until done() holds, five seconds at most.
+        public static void WaitFor(Func<bool> done)
+        {
+            for (int i = 0; i < 100 && !done(); i++) { Application.DoEvents(); Thread.Sleep(50); }
         }
 
         // Puts a recording stand-in for a Windows tool first on PATH, in place of the one in stubs/:
