@@ -672,16 +672,17 @@ namespace CleanTool
                     string output = p.StandardOutput.ReadToEnd();
                     p.WaitForExit();
                     string[] lines = output.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
-                    // CSV 格式: "路径","名称","状态" — 与原始文件格式一致
+                    // CSV 格式: "路径名称","下次运行时间","状态"，路径与名称在最后一个 \ 处分开
                     foreach (string line in lines)
                     {
                         string[] parts = ParseCsvLine(line);
                         if (parts.Length >= 3)
                         {
+                            string fullName = parts[0].Trim('"').Trim();
                             tasks.Add(new TaskInfo
                             {
-                                Path = parts[0].Trim('"').Trim(),
-                                Name = parts[1].Trim('"').Trim(),
+                                Path = fullName.Substring(0, fullName.LastIndexOf('\\') + 1),
+                                Name = fullName.Substring(fullName.LastIndexOf('\\') + 1),
                                 State = parts[2].Trim('"').Trim()
                             });
                         }
