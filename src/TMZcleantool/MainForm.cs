@@ -477,9 +477,9 @@ namespace CleanTool
         void CleanDirectory(string path)
         {
             if (!Directory.Exists(path)) return;
-            foreach (string f in Directory.GetFiles(path, "*", SearchOption.AllDirectories))
+            foreach (string f in Directory.GetFiles(path))
                 try { File.Delete(f); } catch { }
-            foreach (string d in Directory.GetDirectories(path, "*", SearchOption.AllDirectories))
+            foreach (string d in Directory.GetDirectories(path))
                 try { Directory.Delete(d, true); } catch { }
         }
 
@@ -830,7 +830,7 @@ namespace CleanTool
         {
             Log(LogLevel.Step, "查找最新的任务计划备份...");
             string[] backups;
-            try { backups = Directory.GetDirectories(backupRoot).Where(d => Path.GetFileName(d).StartsWith("TaskBackup_") || Path.GetFileName(d).StartsWith("ThirdPartyTaskBackup_")).OrderByDescending(d=>d).ToArray(); }
+            try { backups = Directory.GetDirectories(backupRoot).Where(d => Path.GetFileName(d).StartsWith("TaskBackup_") || Path.GetFileName(d).StartsWith("ThirdPartyTaskBackup_")).OrderByDescending(d=>Path.GetFileName(d).Substring(Path.GetFileName(d).IndexOf('_') + 1)).ToArray(); }
             catch { backups = new string[0]; }
             if (backups.Length == 0) { Log(LogLevel.Warn, "未找到任务计划备份。"); return; }
             string found = backups[0];
@@ -893,7 +893,7 @@ namespace CleanTool
         {
             Log(LogLevel.Step, "正在检查更新...");
             SetStatus("连接服务器: " + UPDATE_URL);
-            progressBar.Value = 10;
+            SetProgress(10);
 
             // 第1步：从远程下载 version.json
             string json = "";
@@ -905,13 +905,13 @@ namespace CleanTool
                     wc.Headers.Add("User-Agent", "CleanTool/" + APP_VERSION);
                     json = wc.DownloadString(UPDATE_URL);
                 }
-                progressBar.Value = 30;
+                SetProgress(30);
             }
             catch (Exception ex)
             {
                 Log(LogLevel.Bad, "检查更新失败: " + ex.Message);
                 Log(LogLevel.Info, "请检查网络连接或稍后重试");
-                progressBar.Value = 0;
+                SetProgress(0);
                 SetStatus("就绪");
                 return;
             }
@@ -919,7 +919,7 @@ namespace CleanTool
             if (string.IsNullOrEmpty(json))
             {
                 Log(LogLevel.Bad, "服务器返回空数据");
-                progressBar.Value = 0;
+                SetProgress(0);
                 SetStatus("就绪");
                 return;
             }
@@ -947,22 +947,22 @@ namespace CleanTool
             if (remoteCode <= 0 || string.IsNullOrEmpty(downloadUrl))
             {
                 Log(LogLevel.Bad, "版本信息格式错误");
-                progressBar.Value = 0;
+                SetProgress(0);
                 SetStatus("就绪");
                 return;
             }
 
-            progressBar.Value = 50;
+            SetProgress(50);
 
             // 第3步：判断是否需要更新
             if (remoteCode <= APP_VERSION_CODE)
             {
                 Log(LogLevel.OK, "当前已是最新版本 v" + APP_VERSION);
-                progressBar.Value = 100;
+                SetProgress(100);
                 SetStatus("已是最新版本");
                 MessageBox.Show("当前已是最新版本 v" + APP_VERSION,
                     "检查更新", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                progressBar.Value = 0;
+                SetProgress(0);
                 SetStatus("就绪");
                 return;
             }
@@ -972,7 +972,7 @@ namespace CleanTool
             if (!string.IsNullOrEmpty(updateLog))
                 Log(LogLevel.Info, "更新内容: " + updateLog);
 
-            progressBar.Value = 60;
+            SetProgress(60);
 
             // 弹出确认对话框，让用户选择
             DialogResult result = MessageBox.Show(
@@ -985,7 +985,7 @@ namespace CleanTool
 
             if (result != DialogResult.Yes)
             {
-                progressBar.Value = 0;
+                SetProgress(0);
                 SetStatus("就绪");
                 return;
             }
@@ -997,7 +997,7 @@ namespace CleanTool
         {
             Log(LogLevel.Step, "开始下载更新...");
             SetStatus("下载中: " + fileName);
-            progressBar.Value = 0;
+            SetProgress(0);
 
             // 创建临时下载路径
             string tempPath = Path.Combine(Path.GetTempPath(), "CleanTool_Update_" + Guid.NewGuid().ToString("N") + ".exe");
@@ -1026,7 +1026,7 @@ namespace CleanTool
                     var completed = new DelegateDone();
                     wc.DownloadProgressChanged += (s, ev) =>
                     {
-                        try { if (progressBar != null) progressBar.Value = Math.Min(99, ev.ProgressPercentage); }
+                        try { if (progressBar != null) SetProgress(Math.Min(99, ev.ProgressPercentage)); }
                         catch { }
                     };
                     wc.DownloadFileCompleted += completed.OnCompleted;
@@ -1045,20 +1045,20 @@ namespace CleanTool
             catch (Exception ex)
             {
                 Log(LogLevel.Bad, "下载失败: " + ex.Message);
-                progressBar.Value = 0;
+                SetProgress(0);
                 SetStatus("就绪");
                 // 清理临时文件
                 try { if (File.Exists(tempPath)) File.Delete(tempPath); } catch { }
                 return;
             }
 
-            progressBar.Value = 100;
+            SetProgress(100);
 
             // 校验文件
             if (!File.Exists(tempPath) || new FileInfo(tempPath).Length == 0)
             {
                 Log(LogLevel.Bad, "下载文件无效");
-                progressBar.Value = 0;
+                SetProgress(0);
                 SetStatus("就绪");
                 return;
             }
@@ -1085,7 +1085,7 @@ namespace CleanTool
                         {
                             Log(LogLevel.Bad, "文件校验失败 (MD5不匹配)");
                             try { File.Delete(tempPath); } catch { }
-                            progressBar.Value = 0;
+                            SetProgress(0);
                             SetStatus("就绪");
                             return;
                         }
