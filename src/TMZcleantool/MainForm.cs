@@ -45,7 +45,7 @@ namespace CleanTool
             try { if (!Directory.Exists(backupRoot)) Directory.CreateDirectory(backupRoot); }
             catch { }
 
-            Text = "一键清理优化 v3.2";
+            Text = "一键清理优化 v" + APP_VERSION;
             Size = new Size(900, 620);
             MinimumSize = new Size(760, 520);
             StartPosition = FormStartPosition.CenterScreen;
@@ -65,7 +65,7 @@ namespace CleanTool
 
             BuildUI();
 
-            Log(LogLevel.Title, "欢迎使用 一键清理优化 v3.2");
+            Log(LogLevel.Title, "欢迎使用 一键清理优化 v" + APP_VERSION);
             Log(LogLevel.Info, "运行目录: " + AppDomain.CurrentDomain.BaseDirectory);
             Log(LogLevel.Info, "备份目录: " + backupRoot);
             Log(LogLevel.OK, "管理员权限: 就绪");
