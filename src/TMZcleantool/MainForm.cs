@@ -243,7 +243,7 @@ namespace CleanTool
                     SetStatus("完成");
                     Log(LogLevel.OK, "========== 操作完成 ==========");
                 }
-                catch (System.Exception ex) { Log(LogLevel.Warn, "[错误] " + ex.GetType().Name + ": " + ex.Message); SetStatus("出错"); }
+                catch (Exception ex) { Log(LogLevel.Warn, "[错误] " + ex.GetType().Name + ": " + ex.Message); SetStatus("出错"); }
                 finally { SetButtonsEnabled(true); }
             });
             t.IsBackground = true;
@@ -511,8 +511,7 @@ namespace CleanTool
                 // 备份整个键为 .reg 文件（方便恢复）
                 RunCmd("reg", "export \"" + reg.Path + "\" \"" + Path.Combine(backupDir, reg.Label + ".reg") + "\" /y");
 
-                string[] vn = rk.GetValueNames();
-                foreach (string name in vn)
+                foreach (string name in rk.GetValueNames())
                 {
                     try
                     {
@@ -560,8 +559,7 @@ namespace CleanTool
             {
                 RegistryKey rk = OpenRunKey(path);
                 if (rk == null) continue;
-                string[] vn = rk.GetValueNames();
-                foreach (string name in vn)
+                foreach (string name in rk.GetValueNames())
                 {
                     try
                     {
@@ -588,8 +586,8 @@ namespace CleanTool
         // 根据注册表路径简化格式打开（如 HKCU\Software\... -> 用CurrentUser.OpenSubKey）
         RegistryKey OpenRunKey(string regPath)
         {
-            if (regPath.StartsWith("HKCU\\")) return Microsoft.Win32.Registry.CurrentUser.OpenSubKey(regPath.Substring(5), true);
-            if (regPath.StartsWith("HKLM\\")) return Microsoft.Win32.Registry.LocalMachine.OpenSubKey(regPath.Substring(5), true);
+            if (regPath.StartsWith("HKCU\\")) return Registry.CurrentUser.OpenSubKey(regPath.Substring(5), true);
+            if (regPath.StartsWith("HKLM\\")) return Registry.LocalMachine.OpenSubKey(regPath.Substring(5), true);
             return null;
         }
 
@@ -815,7 +813,7 @@ namespace CleanTool
                         if (val is byte[] && ((byte[])val).Length > 0 && ((byte[])val)[0] == 0x03)
                         {
                             ((byte[])val)[0] = 0x02;
-                            rk.SetValue(name, (byte[])val, RegistryValueKind.Binary);
+                            rk.SetValue(name, val, RegistryValueKind.Binary);
                         }
                     }
                     catch { }
@@ -899,9 +897,9 @@ namespace CleanTool
             string json = "";
             try
             {
-                using (var wc = new System.Net.WebClient())
+                using (var wc = new WebClient())
                 {
-                    wc.Encoding = System.Text.Encoding.UTF8;
+                    wc.Encoding = Encoding.UTF8;
                     wc.Headers.Add("User-Agent", "CleanTool/" + APP_VERSION);
                     json = wc.DownloadString(UPDATE_URL);
                 }
@@ -1019,7 +1017,7 @@ namespace CleanTool
             // 开始下载（异步 + 进度回调）
             try
             {
-                using (var wc = new System.Net.WebClient())
+                using (var wc = new WebClient())
                 {
                     wc.Headers.Add("User-Agent", "CleanTool/" + APP_VERSION);
 
