@@ -1021,7 +1021,7 @@ namespace CleanTool
                 {
                     wc.Headers.Add("User-Agent", "CleanTool/" + APP_VERSION);
 
-                    var completed = new DelegateDone();
+                    var completed = new DownloadCompletion();
                     wc.DownloadProgressChanged += (s, ev) =>
                     {
                         try { if (progressBar != null) SetProgress(Math.Min(99, ev.ProgressPercentage)); }
@@ -1273,7 +1273,7 @@ namespace CleanTool
             public string State;
         }
 
-        sealed class DelegateDone
+        sealed class DownloadCompletion
         {
             public bool done;
             public AsyncCompletedEventArgs completedArgs;
