@@ -564,9 +564,8 @@ namespace CleanTool
                     try
                     {
                         object val = rk.GetValue(name);
-                        if (val is byte[])
+                        if (val is byte[] bytes)
                         {
-                            byte[] bytes = (byte[])val;
                             if (bytes.Length > 0 && bytes[0] != 0x03)
                             {
                                 bytes[0] = 0x03;
@@ -810,10 +809,10 @@ namespace CleanTool
                     try
                     {
                         object val = rk.GetValue(name);
-                        if (val is byte[] && ((byte[])val).Length > 0 && ((byte[])val)[0] == 0x03)
+                        if (val is byte[] bytes && bytes.Length > 0 && bytes[0] == 0x03)
                         {
-                            ((byte[])val)[0] = 0x02;
-                            rk.SetValue(name, val, RegistryValueKind.Binary);
+                            bytes[0] = 0x02;
+                            rk.SetValue(name, bytes, RegistryValueKind.Binary);
                         }
                     }
                     catch { }
