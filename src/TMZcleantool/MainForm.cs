@@ -300,8 +300,7 @@ namespace CleanTool
                 ok.Click += (s, e) => { allTasksMode = rAll.Checked; result = true; f.DialogResult = DialogResult.OK; f.Close(); };
                 cancel.Click += (s, e) => { f.DialogResult = DialogResult.Cancel; f.Close(); };
 
-                DialogResult dr = f.ShowDialog(this);
-                return dr == DialogResult.OK && result;
+                return f.ShowDialog(this) == DialogResult.OK && result;
             }
         }
 
@@ -563,8 +562,7 @@ namespace CleanTool
                 {
                     try
                     {
-                        object val = rk.GetValue(name);
-                        if (val is byte[] bytes)
+                        if (rk.GetValue(name) is byte[] bytes)
                         {
                             if (bytes.Length > 0 && bytes[0] != 0x03)
                             {
@@ -808,8 +806,7 @@ namespace CleanTool
                 {
                     try
                     {
-                        object val = rk.GetValue(name);
-                        if (val is byte[] bytes && bytes.Length > 0 && bytes[0] == 0x03)
+                        if (rk.GetValue(name) is byte[] bytes && bytes.Length > 0 && bytes[0] == 0x03)
                         {
                             bytes[0] = 0x02;
                             rk.SetValue(name, bytes, RegistryValueKind.Binary);
